@@ -1,5 +1,16 @@
 namespace ZenvaLix.Desktop;
 
+/// <summary>A read-only access plan: a preview that is never applied.</summary>
+public sealed record AccessPlan
+{
+    public string Login { get; init; } = "";
+    public List<string> Tables { get; init; } = [];
+    public bool ApplyEnabled { get; init; }
+    public bool ObservationOnly { get; init; }
+    public bool PulseTransport { get; init; }
+    public string SqlPreview { get; init; } = "";
+}
+
 public sealed class AccessPlanBuilder
 {
     public static readonly string[] RequiredTables = ["Mesas", "Pagos", "FPagos", "Cajas", "Numeros", "Parametros"];

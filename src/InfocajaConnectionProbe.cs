@@ -3,6 +3,9 @@ using ZenvaLix.Desktop.Observation;
 
 namespace ZenvaLix.Desktop;
 
+/// <summary>Whether the login exists; null when the check itself failed.</summary>
+public sealed record LoginPresenceResult(bool? Exists, string Detail);
+
 public sealed class InfocajaConnectionProbe
 {
     private const int ConnectTimeoutSeconds = 5;
@@ -18,10 +21,10 @@ public sealed class InfocajaConnectionProbe
 
         try
         {
-            await using var conn = new SqlConnection(
+            using var conn = new SqlConnection(
                 SqlConnectionFactory.ForWindowsSession(server, "master", "ZenvaLix-ReadOnly-Check", ConnectTimeoutSeconds));
             await conn.OpenAsync(cancellationToken);
-            await using var cmd = new SqlCommand("SELECT SUSER_ID(@login);", conn) { CommandTimeout = QueryTimeoutSeconds };
+            using var cmd = new SqlCommand("SELECT SUSER_ID(@login);", conn) { CommandTimeout = QueryTimeoutSeconds };
             cmd.Parameters.AddWithValue("@login", login);
             var value = await cmd.ExecuteScalarAsync(cancellationToken);
             // SUSER_ID returns NULL both for a missing login and for one this session may not see,
@@ -67,14 +70,14 @@ public sealed class InfocajaConnectionProbe
                 SqlConnectionFactory.ForSqlLogin(server, database, login, password, "ZenvaLix-ReadOnly-Check", ConnectTimeoutSeconds)) {
                     Pooling = pooling
                 };
-            await using var conn = new SqlConnection(builder.ConnectionString);
+            using var conn = new SqlConnection(builder.ConnectionString);
             await conn.OpenAsync(cancellationToken);
             var snapshot = await ReadPermissionsAsync(conn, login, database, cancellationToken);
             var schemaIssue = await CheckObservationSchemaAsync(conn, cancellationToken);
             // Presence is passed as true because a successful open with this login proves that it
             // exists, whatever the Windows-session check saw.
             return SqlPermissionEvaluator.Evaluate(
-                snapshot, AccessPlanBuilder.RequiredTables, true, schemaExtensionIssue: schemaIssue);
+                snapshot, AccessPlanBuilder.RequiredTables, true, schemaProblem: schemaIssue);
         }
         catch (Exception ex)
         {
@@ -91,8 +94,8 @@ public sealed class InfocajaConnectionProbe
     {
         try
         {
-            await using var cmd = new SqlCommand(SqlInfocajaSource.SchemaCheckQuery, conn) { CommandTimeout = QueryTimeoutSeconds };
-            await using var reader = await cmd.ExecuteReaderAsync(token);
+            using var cmd = new SqlCommand(SqlInfocajaSource.SchemaCheckQuery, conn) { CommandTimeout = QueryTimeoutSeconds };
+            using var reader = await cmd.ExecuteReaderAsync(token);
             // Opening the reader is enough to prove that the schema query compiles and is
             // permitted; no rows are read.
             return null;
@@ -110,14 +113,14 @@ public sealed class InfocajaConnectionProbe
         CancellationToken token)
     {
         var server = new Dictionary<string, int?>();
-        await using (var cmd = new SqlCommand("""
+        using (var cmd = new SqlCommand("""
 SELECT SUSER_SNAME(),
        IS_SRVROLEMEMBER('sysadmin'),
        IS_SRVROLEMEMBER('securityadmin'),
        HAS_PERMS_BY_NAME(NULL, NULL, 'CONTROL SERVER'),
        HAS_PERMS_BY_NAME(NULL, NULL, 'ALTER ANY LOGIN');
 """, conn) { CommandTimeout = QueryTimeoutSeconds })
-        await using (var reader = await cmd.ExecuteReaderAsync(token))
+        using (var reader = await cmd.ExecuteReaderAsync(token))
         {
             await reader.ReadAsync(token);
             // Column 0 is SUSER_SNAME(), which is skipped, so keys c1..c4 map to sysadmin,
@@ -128,14 +131,14 @@ SELECT SUSER_SNAME(),
         }
 
         var database1 = new Dictionary<string, int?>();
-        await using (var cmd = new SqlCommand("""
+        using (var cmd = new SqlCommand("""
 SELECT IS_ROLEMEMBER('db_owner'),
        IS_ROLEMEMBER('db_datawriter'),
        IS_ROLEMEMBER('db_ddladmin'),
        HAS_PERMS_BY_NAME(DB_NAME(), 'DATABASE', 'CONTROL'),
        HAS_PERMS_BY_NAME(DB_NAME(), 'DATABASE', 'ALTER ANY USER');
 """, conn) { CommandTimeout = QueryTimeoutSeconds })
-        await using (var reader = await cmd.ExecuteReaderAsync(token))
+        using (var reader = await cmd.ExecuteReaderAsync(token))
         {
             await reader.ReadAsync(token);
             // Unlike the server query, every column here is a flag, so keys d0..d4 cover db_owner,
@@ -151,7 +154,7 @@ SELECT IS_ROLEMEMBER('db_owner'),
             // Required tables are always checked in the dbo schema, so a table found only under
             // another schema resolves to NULL here.
             var objectName = $"dbo.{table}";
-            await using var cmd = new SqlCommand("""
+            using var cmd = new SqlCommand("""
 SELECT HAS_PERMS_BY_NAME(@objectName, 'OBJECT', 'SELECT'),
        HAS_PERMS_BY_NAME(@objectName, 'OBJECT', 'INSERT'),
        HAS_PERMS_BY_NAME(@objectName, 'OBJECT', 'UPDATE'),
@@ -160,7 +163,7 @@ SELECT HAS_PERMS_BY_NAME(@objectName, 'OBJECT', 'SELECT'),
        HAS_PERMS_BY_NAME(@objectName, 'OBJECT', 'CONTROL');
 """, conn) { CommandTimeout = QueryTimeoutSeconds };
             cmd.Parameters.AddWithValue("@objectName", objectName);
-            await using var reader = await cmd.ExecuteReaderAsync(token);
+            using var reader = await cmd.ExecuteReaderAsync(token);
             await reader.ReadAsync(token);
             // A NULL here stays null instead of false, so the evaluator can tell an unresolvable
             // table name apart from a table whose SELECT is denied.

@@ -27,7 +27,7 @@ public sealed class LocalSqlSetup
   // before SQL is touched. Missing files are skipped with no hash recorded.
   foreach(string name in new[]{"settings.json","credential.bin"}){string source=Path.Combine(root,name);if(File.Exists(source)){string copy=Path.Combine(audit,name+".before");File.Copy(source,copy);byte[] a=SHA256.HashData(File.ReadAllBytes(source)),b=SHA256.HashData(File.ReadAllBytes(copy));if(!a.SequenceEqual(b))throw new IOException("No se verificó la copia de configuración anterior.");facts[name+"Sha256"]=Convert.ToHexString(b);}}
   Register("CONFIGURACION_ANTERIOR_RESPALDADA");
-  await using var admin=new SqlConnection(SqlConnectionFactory.ForWindowsSession(server,database,"ZenvaLix-Initial-Setup",10));
+  using var admin=new SqlConnection(SqlConnectionFactory.ForWindowsSession(server,database,"ZenvaLix-Initial-Setup",10));
   await admin.OpenAsync();
   async Task<object?> ScalarAsync(string sql){using var cmd=new SqlCommand(sql,admin){CommandTimeout=30};return await cmd.ExecuteScalarAsync();}
   async Task NonQueryAsync(string sql,params SqlParameter[] parameters){using var cmd=new SqlCommand(sql,admin){CommandTimeout=600};cmd.Parameters.AddRange(parameters);await cmd.ExecuteNonQueryAsync();}
@@ -68,7 +68,7 @@ public sealed class LocalSqlSetup
             """,admin);using var reader=await backupPath.ExecuteReaderAsync();
   // xp_instance_regread returns the value name and its data, so column 1 holds the folder path.
   if(!await reader.ReadAsync()||reader.FieldCount<2||reader.IsDBNull(1))throw new InvalidOperationException("SQL no informa su carpeta de respaldos. No se creó la cuenta.");
-  string backupDir=reader.GetString(1);await reader.CloseAsync();
+  string backupDir=reader.GetString(1);reader.Close();
   if(!Directory.Exists(backupDir))throw new InvalidOperationException("No se puede verificar la carpeta local de respaldo de SQL.");
   string backup=Path.Combine(backupDir,"Infocaja_ZenvaLix_"+Guid.NewGuid().ToString("N")+".bak");facts["BackupFile"]=backup;
   Register("RESPALDANDO");progress?.Report("Respaldando Infocaja y verificando integridad. Espere...");
@@ -76,7 +76,7 @@ public sealed class LocalSqlSetup
   // follows check page integrity, and INIT overwrites a file of the same name.
   await NonQueryAsync("BACKUP DATABASE "+LocalSetupPolicy.Identifier(database)+" TO DISK=@path WITH COPY_ONLY,CHECKSUM,INIT",new SqlParameter("@path",backup));
   await NonQueryAsync("RESTORE VERIFYONLY FROM DISK=@path WITH CHECKSUM",new SqlParameter("@path",backup));
-  await using(FileStream fs=File.OpenRead(backup)){facts["BackupSha256"]=Convert.ToHexString(await SHA256.HashDataAsync(fs));}
+  using(FileStream fs=File.OpenRead(backup)){facts["BackupSha256"]=Convert.ToHexString(await SHA256.HashDataAsync(fs));}
   facts["BackupSize"]=new FileInfo(backup).Length;Register("BACKUP_VERIFICADO");
   // The password is stored in the audit folder before the login exists, so credentials for a
   // committed login are kept even if a later step fails.
@@ -108,7 +108,7 @@ public sealed class LocalSqlSetup
    createdCommitKnown=true;tx.Commit();committed=true;Register("CREADO_PENDIENTE_VALIDAR");
    // This runs after commit, so a failure here or later drops the new user and login in the catch
    // block.
-   var proof=await new InfocajaConnectionProbe().TestLoginAsync(server,database,login,password);
+   var proof=await new InfocajaConnectionProbe().TestLoginAsync(server,database,login,password,CancellationToken.None);
    if(!proof.Ok)throw new InvalidOperationException("El acceso no pasó la verificación efectiva de solo lectura.");
    credentials.Save(password,server,database,login);
    // Once the working credentials are saved, a failure to write the log must not turn success into

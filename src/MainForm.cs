@@ -112,7 +112,7 @@ public sealed class MainForm : Form
         _settingsStore = new ArcSettingsStore();
         _credentialStore = new ProtectedCredentialStore();
         // The pulse service has its own WMI health source, separate from the one the form polls.
-        _pulseService = new DrawerPulseService(healthSource: new WmiPrinterHealthSource());
+        _pulseService = new DrawerPulseService(health: new WmiPrinterHealthSource());
         _pulseGeneration = new PulseGeneration();
         _healthSource = new WmiPrinterHealthSource();
         // The health poll runs every 15 seconds.
@@ -755,7 +755,7 @@ public sealed class MainForm : Form
         {
             Dock = DockStyle.Fill,
             Enabled = false,
-            PlaceholderText = "1B 70 00 19 FA"
+            AccessibleDescription = "1B 70 00 19 FA"
         };
         _pulseCustomBox.TextChanged += (_, _) => PulseFieldsChanged();
         pulseGrid.Controls.Add(_pulseCustomBox, 1, 2);
@@ -764,7 +764,7 @@ public sealed class MainForm : Form
         _pulseCajaBox.TextChanged += (_, _) => PulseFieldsChanged();
         pulseGrid.Controls.Add(_pulseCajaBox, 1, 3);
         pulseGrid.Controls.Add(new Label { Text = "Ruta directa (red)", AutoSize = true, Anchor = AnchorStyles.Left }, 0, 4);
-        _pulseDirectBox = new TextBox { Dock = DockStyle.Fill, PlaceholderText = "Opcional · tcp:IP:9100" };
+        _pulseDirectBox = new TextBox { Dock = DockStyle.Fill, AccessibleDescription = "Opcional · tcp:IP:9100" };
         _pulseDirectBox.TextChanged += (_, _) => PulseFieldsChanged();
         pulseGrid.Controls.Add(_pulseDirectBox, 1, 4);
         _pulseDirectButton = ActionButton("Probar ruta directa...", false,
@@ -1397,7 +1397,7 @@ public sealed class MainForm : Form
                         credential.Login,
                         credential.Password,
                         cancellation,
-                        enrollmentCredential: true);
+                        pooling: false);
                     ShowProbeResult(probe);
                     return probe.Ok ? null : probe.Summary;
                 },
@@ -1690,6 +1690,9 @@ public sealed class MainForm : Form
     }
 
     private bool AutoPulseOn => _autoPulseCheck is { Checked: true };
+
+    // Mono's WinForms has no Control.DeviceDpi; with AutoScaleMode.Dpi this is the screen's dpi.
+    private new int DeviceDpi => (int)CurrentAutoScaleDimensions.Width;
 
     private void ShowPulseAlert(PulseAlert? alert)
     {
@@ -2761,14 +2764,6 @@ public sealed class MainForm : Form
 
         // A missing icon resource falls back to the system application icon.
         return stream == null ? SystemIcons.Application : new Icon(stream);
-    }
-
-    protected override void OnDpiChanged(DpiChangedEventArgs e)
-    {
-        // After a DPI change, sidebar, header and grid columns are rescaled.
-        base.OnDpiChanged(e);
-        ApplyResponsiveLayout();
-        SizeObservationColumns();
     }
 
     protected override void OnFormClosed(FormClosedEventArgs e)

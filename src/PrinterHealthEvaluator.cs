@@ -1,5 +1,17 @@
 namespace ZenvaLix.Desktop;
 
+/// <summary>What Windows reported of a queue; Readable false when it could not be read.</summary>
+public sealed record PrinterSnapshot(
+    string Queue,
+    bool Readable,
+    bool Found,
+    bool WorkOffline,
+    int? DetectedErrorState,
+    IReadOnlyList<PrintJobInfo> Jobs);
+
+/// <summary>A job in the queue; Submitted is null when its time could not be read.</summary>
+public sealed record PrintJobInfo(int JobId, DateTime? Submitted, string Status);
+
 /// <summary>
 /// Interpreta un <see cref="PrinterSnapshot"/> sin tocar Windows, para que la lógica
 /// sea testable y para que la tienda entienda “sin confirmación” como un hecho sobre

@@ -21,7 +21,7 @@ public static class PulseAlerts
     {
         // Sin pagos solo cuentan las ventas y las mixtas; una devolución nunca abre el
         // cajón ni se le cuenta.
-        if (evt.CashNet <= 0 && evt.Kind is not (ObservationKind.Venta or ObservationKind.Mixto))
+        if (evt.CashNet <= 0 && evt.Kind is not (ObservationKind.Efectivo or ObservationKind.Mixto))
             return null;
         // Needed because a refund with a positive CashNet passes the first check.
         if (evt.Kind == ObservationKind.Devolucion)

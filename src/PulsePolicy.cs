@@ -36,7 +36,7 @@ public static class PulsePolicy
         if (config.IdCaja <= 0) return new PulseDecision(false, "caja sin indicar");
         if (!config.Confirmed) return new PulseDecision(false, "sin prueba confirmada para esta impresora, comando, destino y caja");
         // Anything other than a charge or a mixed event stops here, whatever its cash amounts.
-        if (evt.Kind is not (ObservationKind.Cobro or ObservationKind.Mixto))
+        if (evt.Kind is not (ObservationKind.Efectivo or ObservationKind.Mixto))
             return new PulseDecision(false, $"evento {evt.Kind}: no abre");
         if (evt.CashNet <= 0m) return new PulseDecision(false, "sin efectivo neto");
 

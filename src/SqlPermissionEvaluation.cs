@@ -1,5 +1,8 @@
 namespace ZenvaLix.Desktop;
 
+/// <summary>One OK/FALLA line shown to the user.</summary>
+public sealed record CheckResult(string Name, bool Ok, string Detail);
+
 /// <summary>
 /// Estado efectivo de permisos de una conexión de observación.
 /// </summary>

@@ -40,7 +40,7 @@ public sealed class UpdateClient(HttpMessageHandler? handler = null) : IDisposab
         var origin = UpdatePolicy.Endpoint(endpoint);
         using var r = await _http.GetAsync(origin, HttpCompletionOption.ResponseHeadersRead, token);
         r.EnsureSuccessStatusCode();
-        await using var stream = await r.Content.ReadAsStreamAsync(token);
+        using var stream = await r.Content.ReadAsStreamAsync(token);
         using var buffer = new MemoryStream();
         var chunk = new byte[8192]; int read;
         // Caps the catalog at 64 KiB before parsing.
@@ -66,10 +66,10 @@ public sealed class UpdateClient(HttpMessageHandler? handler = null) : IDisposab
             using var r = await _http.GetAsync(package.Url, HttpCompletionOption.ResponseHeadersRead, token);
             r.EnsureSuccessStatusCode();
             if (r.Content.Headers.ContentLength is { } len && len != package.Size) throw new InvalidDataException("Tamaño publicado diferente.");
-            await using var input = await r.Content.ReadAsStreamAsync(token);
+            using var input = await r.Content.ReadAsStreamAsync(token);
             using var hash = IncrementalHash.CreateHash(HashAlgorithmName.SHA256);
             long total = 0;
-            await using (var output = new FileStream(temp, FileMode.CreateNew, FileAccess.Write, FileShare.None, 65536, true))
+            using (var output = new FileStream(temp, FileMode.CreateNew, FileAccess.Write, FileShare.None, 65536, true))
             {
                 var chunk = new byte[65536]; int read;
                 while ((read = await input.ReadAsync(chunk, token)) > 0)

@@ -47,7 +47,7 @@ SET DEADLOCK_PRIORITY LOW;
     /// Same column list with TOP (0), so a schema check fails on a missing column without reading
     /// any rows; it depends on Query starting with exactly "SELECT m.IdMesa".
     /// </summary>
-    public static string SchemaCheckQuery { get; } = Query.Replace("SELECT m.IdMesa", "SELECT TOP (0) m.IdMesa", StringComparison.Ordinal);
+    public static string SchemaCheckQuery { get; } = Query.Replace("SELECT m.IdMesa", "SELECT TOP (0) m.IdMesa");
 
     public string ModeLabel => "Conexión real (solo lectura)";
     public bool IsReadOnly => true;
@@ -68,9 +68,9 @@ SET DEADLOCK_PRIORITY LOW;
     {
         try
         {
-            await using var conn = new SqlConnection(_connectionString);
+            using var conn = new SqlConnection(_connectionString);
             await conn.OpenAsync(cancellationToken);
-            await using (var setup = new SqlCommand(SessionSetup, conn) { CommandTimeout = QueryTimeoutSeconds }) await setup.ExecuteNonQueryAsync(cancellationToken);
+            using (var setup = new SqlCommand(SessionSetup, conn) { CommandTimeout = QueryTimeoutSeconds }) await setup.ExecuteNonQueryAsync(cancellationToken);
             // Server times bracket both reads so the comparer knows the window the snapshots span,
             // measured on the database clock rather than this machine's.
             var start = await GetTimeAsync(conn, cancellationToken);
@@ -89,7 +89,7 @@ SET DEADLOCK_PRIORITY LOW;
 
     private static async Task<DateTime> GetTimeAsync(SqlConnection conn, CancellationToken token)
     {
-        await using var cmd = new SqlCommand("SELECT GETDATE();", conn) { CommandTimeout = QueryTimeoutSeconds };
+        using var cmd = new SqlCommand("SELECT GETDATE();", conn) { CommandTimeout = QueryTimeoutSeconds };
         var result = await cmd.ExecuteScalarAsync(token);
         // A null scalar becomes DateTime.MinValue rather than throwing.
         return (DateTime)(result ?? DateTime.MinValue);
@@ -98,9 +98,9 @@ SET DEADLOCK_PRIORITY LOW;
     private static async Task<IReadOnlyList<MesaSnapshot>> ReadSnapshotsAsync(SqlConnection conn, CancellationToken token)
     {
         var byMesa = new Dictionary<int, (int Sequence, int StatusMesa, decimal Total, int? IdCaja, DateTime? ClosedAt, DateTime? PaymentAt, List<PaymentLine> Payments)>();
-        await using var cmd = new SqlCommand(Query, conn);
+        using var cmd = new SqlCommand(Query, conn);
         cmd.CommandTimeout = QueryTimeoutSeconds;
-        await using var reader = await cmd.ExecuteReaderAsync(token);
+        using var reader = await cmd.ExecuteReaderAsync(token);
         while (await reader.ReadAsync(token))
         {
             var idMesa = SqlValue.ToInt(reader.GetValue(0));
