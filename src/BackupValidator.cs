@@ -52,7 +52,7 @@ public sealed class BackupValidator
         const string name = "Archivo de respaldo";
         if (manifest is not { } m || !m.TryGetProperty("backup_path", out var p) || p.ValueKind != JsonValueKind.String
             || !m.TryGetProperty("hash_sha256", out var h) || h.ValueKind != JsonValueKind.String
-            || !m.TryGetProperty("size", out var s) || !s.TryGetInt64(out var size))
+            || !m.TryGetProperty("size", out var s) || s.ValueKind != JsonValueKind.Number || !s.TryGetInt64(out var size))
             return new CheckResult(name, false, "El manifiesto no indica ruta, tamaño y SHA-256 del respaldo.");
         var path = p.GetString()!;
         if (!File.Exists(path))
