@@ -36,6 +36,10 @@ public static class SqlConnectionFactory
     private static string Base(string server, string database, string applicationName,
         int connectTimeoutSeconds, Action<SqlConnectionStringBuilder> identity)
     {
+        // The SQL Server client needs native Windows libraries; elsewhere it fails in ways that end
+        // the process, so no connection is prepared at all.
+        if (!OperatingSystem.IsWindows())
+            throw new PlatformNotSupportedException("El cliente de SQL Server solo funciona en Windows; en este sistema no se conectó.");
         var builder = new SqlConnectionStringBuilder
         {
             DataSource = server,
