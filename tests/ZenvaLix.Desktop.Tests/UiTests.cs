@@ -47,6 +47,8 @@ public sealed class UiTests : IDisposable
             Assert.True(form.ExerciseCompactLayoutForTest());
             Assert.True(form.ExerciseMaximizedLayoutForTest());
             Assert.Empty(form.LayoutProblemsForTest(_root));
+            form.SaveDrawerScreenshots(_root);
+            Assert.True(File.Exists(Path.Combine(_root, "ui-aviso.png")));
             form.Close();
             PumpUntil(() => form.HiddenForTest, 2000);
             Assert.True(form.HiddenForTest);
