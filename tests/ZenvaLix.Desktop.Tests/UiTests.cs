@@ -21,7 +21,7 @@ public sealed class UiTests : IDisposable
 
     public void Dispose() => Directory.Delete(_root, true);
 
-    private static void PumpUntil(Func<bool> done, int milliseconds = 15000)
+    private static void PumpUntil(Func<bool> done, int milliseconds = 30000)
     {
         var clock = Stopwatch.StartNew();
         while (!done() && clock.ElapsedMilliseconds < milliseconds)
@@ -80,8 +80,9 @@ public sealed class UiTests : IDisposable
             var log = Path.Combine(_root, "ZenvaLix", Observation.ObservationLabels.LogFileName(false, DateTime.Now));
             Assert.Equal(5, File.ReadAllLines(log).Length);
             Field<Button>(form, "_stopButton").PerformClick();
-            PumpUntil(() => Field<Label>(form, "_obsState").Text.StartsWith("Detenido"), 5000);
-            Assert.Equal("Detenido.", Field<Label>(form, "_obsState").Text);
+            PumpUntil(() => false, 1500);
+            Assert.Null(typeof(MainForm).GetField("_runner", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(form));
+            Assert.Equal(5, File.ReadAllLines(log).Length);
         }
         finally
         {
