@@ -40,7 +40,7 @@ public sealed class ProtectedCredentialStore
     {
         var (state, payload) = ReadPayload(Environment.MachineName);
         return (state, state == StoredCredentialState.Usable
-            ? new StoredCredential(payload!.Login, payload.Server, payload.Database, payload.UnitId)
+            ? Credential(payload!)
             : null);
     }
 
@@ -59,10 +59,10 @@ public sealed class ProtectedCredentialStore
             StoredCredentialState.Unbound => (null,
                 "La credencial guardada no está vinculada a un destino de este equipo. Escriba la contraseña o vincule de nuevo."),
             _ => ArcEnrollmentBinding.Mismatch(
-                    new StoredCredential(payload!.Login, payload.Server, payload.Database, payload.UnitId),
+                    Credential(payload!),
                     server, database, login, machine) is { } mismatch
                 ? (null, mismatch)
-                : (payload.Password, null),
+                : (payload!.Password, null),
         };
     }
 
@@ -95,6 +95,9 @@ public sealed class ProtectedCredentialStore
         File.WriteAllBytes(tmp, data);
         File.Move(tmp, _path, true);
     }
+
+    private static StoredCredential Credential(Payload payload)
+        => new(payload.Login, payload.Server, payload.Database, payload.UnitId);
 
     private sealed record Payload(string Login, string Password, string Server, string Database, int? UnitId, string Machine);
 }
