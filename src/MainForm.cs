@@ -189,7 +189,8 @@ public sealed class MainForm : Form
 
             // Settings are saved on every close attempt, including the plain hide-to-tray case.
             SaveSettings();
-            if (_exitRequested)
+            // Windows shutting down or the user logging off closes the program as an exit does.
+            if (_exitRequested || e.CloseReason == CloseReason.WindowsShutDown)
             {
                 return;
             }
@@ -1850,6 +1851,11 @@ public sealed class MainForm : Form
 
     private async Task SearchPulseProfileAsync()
     {
+        if (_setupBusy)
+        {
+            MessageBox.Show(this, "Espere a que termine la configuración de acceso.");
+            return;
+        }
         if (_manualPulseBusy)
         {
             return;
@@ -2772,6 +2778,8 @@ public sealed class MainForm : Form
         // during teardown.
         _pulseGeneration.CancelPending();
         _runner?.Dispose();
+        _healthTimer.Dispose();
+        _alertForm?.Dispose();
         // The typed password is cleared from the textbox when the form closes.
         _passwordBox?.Clear();
         _tray.Dispose();

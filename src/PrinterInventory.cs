@@ -38,7 +38,8 @@ public sealed class PrinterInventory
         try
         {
             using var searcher = new ManagementObjectSearcher("SELECT Name, DriverName, PortName, Default FROM Win32_Printer");
-            foreach (ManagementBaseObject obj in searcher.Get())
+            using var printers = searcher.Get();
+            foreach (ManagementBaseObject obj in printers)
                 using (obj)
                 {
                     found.Add(new PrinterInfo(

@@ -27,9 +27,9 @@ public static class PulseAlerts
         if (evt.Kind == ObservationKind.Devolucion)
             return null;
 
-        // The key depends only on the table id, so repeated payments on the same table share one
-        // notice key.
-        var key = "cobro-" + evt.IdMesa;
+        // The key joins table, kind and fingerprint, as the pulse's event key does, so a later
+        // payment on the same table gets its own notice.
+        var key = $"cobro-{evt.IdMesa}|{evt.Kind}|{evt.Fingerprint}";
         if (result is null)
             return new PulseAlert(key, PulseAlertLevel.Warning,
                 $"Cobro M-{evt.IdMesa}: el cajón no abrirá solo",

@@ -213,7 +213,7 @@ public sealed class UpdateForm : Form
             // The "runas" verb with shell execute asks Windows for elevation; declining raises an
             // exception that lands in the catch below.
             var psi = new ProcessStartInfo(path) { UseShellExecute = true, Verb = "runas" };
-            var process = Process.Start(psi) ?? throw new InvalidOperationException("Windows no inició el instalador.");
+            using var process = Process.Start(psi) ?? throw new InvalidOperationException("Windows no inició el instalador.");
             _cancel.Enabled = false; _cancel.Text = "Instalador en ejecución";
             _notes.Text += "\r\nInstalador iniciado. Respaldo: " + backup + "\r\nUse la ventana del instalador para continuar o cancelar.";
             // For an app update this window and the app close so the installer can replace the

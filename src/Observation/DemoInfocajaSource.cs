@@ -20,7 +20,7 @@ public sealed class DemoInfocajaSource : IInfocajaSource
         cancellationToken.ThrowIfCancellationRequested();
         // Synthetic timing: each batch completes 1.2 s after the previous one and reads for 100
         // ms, e.g. batch 2 spans 2.3–2.4 s after start.
-        var completed = _startedAt.AddMilliseconds((_delivered + 1) * 1200);
+        var completed = _startedAt.AddMilliseconds(++_batches * 1200);
         var start = completed.AddMilliseconds(-100);
         // The first call returns an empty baseline before any scenario is released.
         if (!_baselineDelivered && Remaining > 0)
@@ -54,5 +54,6 @@ public sealed class DemoInfocajaSource : IInfocajaSource
     private readonly IReadOnlyList<MesaSnapshot> _scenarios;
     private readonly DateTime _startedAt = DateTime.Now;
     private int _delivered;
+    private int _batches;
     private bool _baselineDelivered;
 }

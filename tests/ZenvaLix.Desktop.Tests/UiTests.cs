@@ -54,6 +54,10 @@ public sealed class UiTests : IDisposable
             Assert.True(form.HiddenForTest);
             Assert.True(form.TrayVisibleForTest);
             Assert.False(form.IsDisposed);
+            // Windows shutting down or logging off is not held up by the tray.
+            var shutdown = new FormClosingEventArgs(CloseReason.WindowsShutDown, false);
+            typeof(Form).GetMethod("OnFormClosing", BindingFlags.NonPublic | BindingFlags.Instance)!.Invoke(form, [shutdown]);
+            Assert.False(shutdown.Cancel);
         }
         finally
         {
