@@ -34,14 +34,14 @@ public sealed class ObservationDetector
         { foreach(var m in batch.Snapshots) SaveReference(m,batch.DbTimeEnd,"REFERENCIA");
           // The first reference pass records the current bills without reporting them, so bills
           // that were already paid never open the drawer.
-          _state.Initialized=true;_state.ReferenceAt=batch.DbTimeEnd;_state.LastPoll=batch.DbTimeEnd; var iev=batch.Consistent?Array.Empty<ObservationEvent>():HandleInconsistent(batch,mode).ToArray();Persist();if(iev.Length==0)LastStatus="REFERENCIA_INICIAL";return iev;}
+          _state.Initialized=true;_state.ReferenceAt=batch.DbTimeEnd;_state.LastPoll=batch.DbTimeEnd; var inconsistentEvents=batch.Consistent?Array.Empty<ObservationEvent>():HandleInconsistent(batch,mode).ToArray();Persist();if(inconsistentEvents.Length==0)LastStatus="REFERENCIA_INICIAL";return inconsistentEvents;}
         if(!batch.Consistent){var events=HandleInconsistent(batch,mode);Persist();return events;}
         var now=batch.DbTimeEnd; var gapSeconds=_state.LastPoll is null?0:(now-_state.LastPoll.Value).TotalSeconds;
         if(gapSeconds<0){LastStatus="RELOJ_INESPERADO";return [];}
         // Settling is measured from the last reference point (start-up or restart), not from the
         // previous poll. With a 0 s setting it never applies.
         var gap=gapSeconds>_gapThresholdSeconds; var settle=_state.ReferenceAt is not null && (now-_state.ReferenceAt.Value).TotalSeconds<_startupSettleSeconds;
-        var events2=new List<ObservationEvent>();
+        var batchEvents=new List<ObservationEvent>();
         // If a table appears more than once, only its first row is kept.
         var current=batch.Snapshots.GroupBy(m=>m.IdMesa).ToDictionary(g=>g.Key,g=>g.First());
         foreach(var mesa in current.Values)
@@ -49,7 +49,7 @@ public sealed class ObservationDetector
             if(_state.References.TryGetValue(mesa.IdMesa,out var old) && old.State==StateAmbiguous)
             {
                 // Cuarentena persistente: una cuenta ambigua nunca abre.
-                if(Fingerprint(mesa)!=old.Fingerprint) AddEvent(events2,BuildEvent(mesa,now,ObservationKind.AmbiguoLectura,"cuenta en cuarentena por lectura ambigua; cambio posterior",batch.Snapshots,mode));
+                if(Fingerprint(mesa)!=old.Fingerprint) AddEvent(batchEvents,BuildEvent(mesa,now,ObservationKind.AmbiguoLectura,"cuenta en cuarentena por lectura ambigua; cambio posterior",batch.Snapshots,mode));
                 SaveReference(mesa,now,StateAmbiguous,old.FirstObservedAt);
                 continue;
             }
@@ -61,12 +61,12 @@ public sealed class ObservationDetector
                 // Only Efectivo and Mixto can set the pulse flag, and only when the flag is
                 // declared and a register is configured.
                 var pulse=DeclarePulseEligibility && _idCaja>0 && kind is ObservationKind.Efectivo or ObservationKind.Mixto;
-                AddEvent(events2,pulse?evt with{PulseEligible=true}:evt);
+                AddEvent(batchEvents,pulse?evt with{PulseEligible=true}:evt);
                 SaveReference(mesa,now,kind.ToString());
             }
             else if(mesa.StatusMesa==2 && old!.Status is 0 or 1 or 3 or 4 or 5)
             {
-                AddEvent(events2,BuildEvent(mesa,now,ObservationKind.Reapertura,"cuenta reconfirmada después de estado no pagado",batch.Snapshots,mode));
+                AddEvent(batchEvents,BuildEvent(mesa,now,ObservationKind.Reapertura,"cuenta reconfirmada después de estado no pagado",batch.Snapshots,mode));
                 SaveReference(mesa,now,"RECONFIRMACION");
             }
             else if(mesa.StatusMesa==2 && fingerprint!=old!.Fingerprint)
@@ -75,13 +75,13 @@ public sealed class ObservationDetector
                 // any cash row is negative. Every other change to a paid bill counts as ambiguous.
                 var kind=mesa.Payments.Where(p=>p.EsEfectivo).Sum(p=>p.Monto)<old.CashNet||mesa.Payments.Any(p=>p.EsEfectivo&&p.Monto<0)?ObservationKind.Devolucion:ObservationKind.Ambiguo;
                 var detail=kind==ObservationKind.Devolucion?"cambio posterior con efecto negativo en efectivo":"cambio posterior de pagos; no es un cobro nuevo";
-                AddEvent(events2,BuildEvent(mesa,now,kind,detail,batch.Snapshots,mode)); SaveReference(mesa,now,kind.ToString());
+                AddEvent(batchEvents,BuildEvent(mesa,now,kind,detail,batch.Snapshots,mode)); SaveReference(mesa,now,kind.ToString());
             }
             else if(mesa.StatusMesa==2) SaveReference(mesa,now,old!.State,old.FirstObservedAt);
             else if(mesa.StatusMesa is 3 or 4 or 5 && old is not null && old.Status==2)
-            { AddEvent(events2,BuildEvent(mesa,now,ObservationKind.Cancelacion,$"cambio de estado a {mesa.StatusMesa}; no es un cobro",batch.Snapshots,mode)); SaveReference(mesa,now,"CANCELACION"); }
+            { AddEvent(batchEvents,BuildEvent(mesa,now,ObservationKind.Cancelacion,$"cambio de estado a {mesa.StatusMesa}; no es un cobro",batch.Snapshots,mode)); SaveReference(mesa,now,"CANCELACION"); }
             else if(mesa.StatusMesa is 0 or 1 && old is not null && old.Status==2)
-            { AddEvent(events2,BuildEvent(mesa,now,ObservationKind.Reapertura,"reapertura de una cuenta confirmada; no es un cobro",batch.Snapshots,mode)); SaveReference(mesa,now,"REAPERTURA"); }
+            { AddEvent(batchEvents,BuildEvent(mesa,now,ObservationKind.Reapertura,"reapertura de una cuenta confirmada; no es un cobro",batch.Snapshots,mode)); SaveReference(mesa,now,"REAPERTURA"); }
             else SaveReference(mesa,now,old?.State??"REFERENCIA",old?.FirstObservedAt??now);
         }
         // A paid bill that disappears is reported only once, because marking it missing stops it
@@ -90,9 +90,9 @@ public sealed class ObservationDetector
         {
             // The table's row is gone, so the saved cash total and fingerprint stand in for the
             // missing payments.
-            AddEvent(events2,BuildEvent(new(old.IdMesa,0,old.Status,0m,null,null,old.HoraPago,[]),now,ObservationKind.CuentaDesaparecida,"la cuenta confirmada desapareció de Mesas; causa desconocida",batch.Snapshots,mode,old.CashNet,old.Fingerprint));old.State=StateMissing;old.LastObservedAt=now;
+            AddEvent(batchEvents,BuildEvent(new(old.IdMesa,0,old.Status,0m,null,null,old.HoraPago,[]),now,ObservationKind.CuentaDesaparecida,"la cuenta confirmada desapareció de Mesas; causa desconocida",batch.Snapshots,mode,old.CashNet,old.Fingerprint));old.State=StateMissing;old.LastObservedAt=now;
         }
-        _state.LastPoll=now;Persist();return events2;
+        _state.LastPoll=now;Persist();return batchEvents;
     }
     private List<ObservationEvent> ProcessRestart(ReadBatch batch,string? mode)
     {
@@ -164,10 +164,10 @@ public sealed class ObservationDetector
         if(cash.Count==0)return noCashSum>0?(ObservationKind.Tarjeta,"pago sin efectivo"):(ObservationKind.Ambiguo,"composición de pago no clasificable");
         if(cashSum<=0)return(ObservationKind.Ambiguo,"efectivo neto no positivo");
         if(mesa.HoraPago is null)return(ObservationKind.Ambiguo,"StatusMesa=2 con efectivo sin HoraPago");
-                        // The checks run in this order: settling, then gap, then delay. For
-                        // example, with a 30 s gap threshold and a 10 s maximum delay, a 12 s gap
-                        // gives ObservadoConRetraso and a 40 s gap gives ObservadoConGap.
-                        if(settle)return(ObservationKind.ReferenciaTardia,"cobro observado durante el asentamiento de arranque");
+        // The checks run in this order: settling, then gap, then delay. For example, with a 30 s
+        // gap threshold and a 10 s maximum delay, a 12 s gap gives ObservadoConRetraso and a 40 s
+        // gap gives ObservadoConGap.
+        if(settle)return(ObservationKind.ReferenciaTardia,"cobro observado durante el asentamiento de arranque");
         if(gap)return(ObservationKind.ObservadoConGap,$"gap de {gapSeconds:0.#}s; no se abre por evento atrasado");
         if(gapSeconds>_maxObservationDelaySeconds)return(ObservationKind.ObservadoConRetraso,$"primera observación {gapSeconds:0.#}s después del barrido anterior");
         // Cash taken at a different register than the configured one is ambiguous. When _idCaja is

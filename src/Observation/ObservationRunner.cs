@@ -119,7 +119,7 @@ public sealed class ObservationRunner : IDisposable
                     EventRecorded?.Invoke(evt);
                 // LastStatus is set by Process. Checks run from most to least severe, so an
                 // unsaved state outranks an ambiguous read.
-                if (_detector.LastStatus == "ESTADO_NO_GUARDADO")
+                if (_detector.LastStatus == ObservationDetector.StatePersistFailed)
                     SetState(ObservationState.EstadoNoGuardado, "No se pudo guardar el estado del agente en este equipo. Sigue leyendo, pero el cajón no abrirá solo.");
                 else if (_detector.LastStatus == "AMBIGUO_LECTURA")
                     SetState(ObservationState.LecturaAmbigua, "Lectura ambigua en cuarentena. " + PulseNote);
