@@ -112,7 +112,7 @@ public sealed class InfocajaConnectionProbe
         string database,
         CancellationToken token)
     {
-        var server = new Dictionary<string, int?>();
+        var serverFlags = new Dictionary<string, int?>();
         using (var cmd = new SqlCommand("""
 SELECT SUSER_SNAME(),
        IS_SRVROLEMEMBER('sysadmin'),
@@ -127,10 +127,10 @@ SELECT SUSER_SNAME(),
             // securityadmin, CONTROL SERVER and ALTER ANY LOGIN in that order; the snapshot
             // constructor depends on this mapping.
             for (var i = 1; i < 5; i++)
-                server[$"c{i}"] = reader.IsDBNull(i) ? null : Convert.ToInt32(reader.GetValue(i));
+                serverFlags[$"c{i}"] = reader.IsDBNull(i) ? null : Convert.ToInt32(reader.GetValue(i));
         }
 
-        var database1 = new Dictionary<string, int?>();
+        var databaseFlags = new Dictionary<string, int?>();
         using (var cmd = new SqlCommand("""
 SELECT IS_ROLEMEMBER('db_owner'),
        IS_ROLEMEMBER('db_datawriter'),
@@ -144,7 +144,7 @@ SELECT IS_ROLEMEMBER('db_owner'),
             // Unlike the server query, every column here is a flag, so keys d0..d4 cover db_owner,
             // db_datawriter, db_ddladmin, CONTROL and ALTER ANY USER.
             for (var i = 0; i < 5; i++)
-                database1[$"d{i}"] = reader.IsDBNull(i) ? null : Convert.ToInt32(reader.GetValue(i));
+                databaseFlags[$"d{i}"] = reader.IsDBNull(i) ? null : Convert.ToInt32(reader.GetValue(i));
         }
 
         var select = new Dictionary<string, bool?>(StringComparer.OrdinalIgnoreCase);
@@ -178,9 +178,9 @@ SELECT HAS_PERMS_BY_NAME(@objectName, 'OBJECT', 'SELECT'),
 
         return new SqlPermissionSnapshot(
             login, database,
-            IsTrue(server, "c1"), IsTrue(server, "c2"), IsTrue(server, "c3"), IsTrue(server, "c4"),
-            IsTrue(database1, "d0"), IsTrue(database1, "d1"), IsTrue(database1, "d2"),
-            IsTrue(database1, "d3"), IsTrue(database1, "d4"), select, hasWrite);
+            IsTrue(serverFlags, "c1"), IsTrue(serverFlags, "c2"), IsTrue(serverFlags, "c3"), IsTrue(serverFlags, "c4"),
+            IsTrue(databaseFlags, "d0"), IsTrue(databaseFlags, "d1"), IsTrue(databaseFlags, "d2"),
+            IsTrue(databaseFlags, "d3"), IsTrue(databaseFlags, "d4"), select, hasWrite);
     }
 
     /// <summary>
