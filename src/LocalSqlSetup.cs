@@ -62,10 +62,10 @@ public sealed class LocalSqlSetup
   string processPath=Environment.ProcessPath??throw new InvalidOperationException("No se pudo identificar el ejecutable.");
   string codeCopy=Path.Combine(audit,"ZenvaLix.Desktop.before.exe");File.Copy(processPath,codeCopy);facts["CodeSha256"]=Convert.ToHexString(SHA256.HashData(File.ReadAllBytes(codeCopy)));
 
-  using var backupPath=new SqlCommand("""
+  using var backupDirQuery=new SqlCommand("""
             EXEC master.dbo.xp_instance_regread
             N'HKEY_LOCAL_MACHINE',N'Software\Microsoft\MSSQLServer\MSSQLServer',N'BackupDirectory'
-            """,admin);using var reader=await backupPath.ExecuteReaderAsync();
+            """,admin);using var reader=await backupDirQuery.ExecuteReaderAsync();
   // xp_instance_regread returns the value name and its data, so column 1 holds the folder path.
   if(!await reader.ReadAsync()||reader.FieldCount<2||reader.IsDBNull(1))throw new InvalidOperationException("SQL no informa su carpeta de respaldos. No se creó la cuenta.");
   string backupDir=reader.GetString(1);reader.Close();
