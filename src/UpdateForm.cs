@@ -190,25 +190,24 @@ public sealed class UpdateForm : Form
             var verified = new List<object>();
             // Hashes the source, copies it, then rehashes the copy; a mismatch aborts before
             // anything is installed.
-            static void Copy(string src, string name, ref string backupDir, ref List<object> manifest)
+            static void Copy(string src, string name, string backupDir, List<object> manifest)
             {
                 var hash = Sha256Util.HashFile(src); var destination = Path.Combine(backupDir, name);
                 File.Copy(src, destination);
                 if (!Sha256Util.HashFile(destination).Equals(hash, StringComparison.OrdinalIgnoreCase)) throw new InvalidDataException("El respaldo no pasó la verificación; instalación cancelada.");
                 manifest.Add(new { name, size = new FileInfo(destination).Length, sha256 = hash });
             }
-            Copy(source, "ZenvaLix.Desktop.exe", ref backup, ref verified);
+            Copy(source, "ZenvaLix.Desktop.exe", backup, verified);
             // Parent of root is the app's LocalApplicationData folder; only its top-level files
             // (settings) are copied, not the updates subfolder.
             foreach (var file in Directory.EnumerateFiles(Path.GetDirectoryName(root)!))
-                Copy(file, "user-" + Path.GetFileName(file), ref backup, ref verified);
+                Copy(file, "user-" + Path.GetFileName(file), backup, verified);
             File.WriteAllText(Path.Combine(backup, "SHA256-MANIFEST.json"), JsonSerializer.Serialize(verified));
             File.WriteAllText(Path.Combine(backup, "LEEME.txt"), "Respaldo previo de ARC Cajón " + CurrentVersion + "\r\nEXE de origen: " + source + "\r\nConservar configuración protegida bajo esta misma cuenta. No iniciar dos versiones. Restauración instalada: cerrar ARC y usar instalador previo autorizado; copia portátil conservada aquí.");
             // The installer is rehashed right before launch, so a file changed after download is
             // not run.
             if (!Sha256Util.HashFile(path).Equals(package.Sha256, StringComparison.OrdinalIgnoreCase)) throw new InvalidDataException("Cambió el paquete descargado; no se ejecutará.");
-            var cancellation = _operation!.Token;
-            cancellation.ThrowIfCancellationRequested();
+            _operation!.Token.ThrowIfCancellationRequested();
             if (!_canInstall()) throw new InvalidOperationException("Estado ocupado; instalación cancelada.");
             // The "runas" verb with shell execute asks Windows for elevation; declining raises an
             // exception that lands in the catch below.

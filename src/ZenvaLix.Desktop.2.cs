@@ -139,9 +139,7 @@ public static class SelfTest
             var root = Path.Combine(Path.GetTempPath(), $"zenvalix-self-test-{Guid.NewGuid():N}");
             Directory.CreateDirectory(root);
             var backup = Path.Combine(root, "Infocaja.bak");
-            var bytes =
-                new byte[] { 1, 2, 3, 4, 5, 6, 7, 8 };
-            File.WriteAllBytes(backup, bytes);
+            File.WriteAllBytes(backup, [1, 2, 3, 4, 5, 6, 7, 8]);
             var hash = Sha256Util.HashFile(backup);
             var manifestPath = Path.Combine(root, "backup_manifest.json");
             var manifest = JsonSerializer.Serialize(
