@@ -41,7 +41,7 @@ public static class PulseAlerts
             PulseOutcome.Delivered => null,                    // feliz: nada que contar
             PulseOutcome.Indeterminate => new PulseAlert(key, PulseAlertLevel.Error,
                 $"Cobro M-{evt.IdMesa}: no se sabe si abrió", result.Message),
-            _ => new PulseAlert(key, PulseAlertLevel.Error,   // NotSent y Undelivered: no abrió
+            _ => new PulseAlert(key, PulseAlertLevel.Error,   // NotSent: no abrió
                 $"Cobro M-{evt.IdMesa}: el cajón no abrió", result.Message),
         };
     }
