@@ -1657,7 +1657,7 @@ public sealed class MainForm : Form
     private string SelectedProfileId() =>
         _pulseProfileCombo!.SelectedIndex >= 0 && _pulseProfileCombo.SelectedIndex < DrawerProfiles.All.Count
             ? DrawerProfiles.All[_pulseProfileCombo.SelectedIndex].Id
-            : "personalizado";
+            : DrawerProfiles.CustomId;
 
     /// <summary>
     /// A blank, non-numeric, zero or negative caja becomes 0. For example, "12" gives 12, and both
@@ -1825,7 +1825,7 @@ public sealed class MainForm : Form
         {
             return;
         }
-        _pulseCustomBox!.Enabled = SelectedProfileId() == "personalizado";
+        _pulseCustomBox!.Enabled = SelectedProfileId() == DrawerProfiles.CustomId;
         SaveSettings();
         DisarmAutoPulse();
     }
@@ -1925,13 +1925,12 @@ public sealed class MainForm : Form
                 _pulseProfileCombo!.SelectedIndex = DrawerProfiles.All.ToList().FindIndex(p => p.Id == profileFound.Id);
                 // The confirmed values come from the snapshot taken before the search. Values
                 // typed during the search do not become the confirmed destination.
-                var config = baseConfig;
                 _settingsStore.Save(_settingsStore.Load() with
                 {
-                    ConfirmedPulseTarget = config.Target,
+                    ConfirmedPulseTarget = baseConfig.Target,
                     ConfirmedPulseCommandHex = Convert.ToHexString(profileFound.Command),
-                    ConfirmedPulseDestination = config.DestinationKey,
-                    ConfirmedPulseIdCaja = config.IdCaja
+                    ConfirmedPulseDestination = baseConfig.DestinationKey,
+                    ConfirmedPulseIdCaja = baseConfig.IdCaja
                 });
                 UpdatePulseUi();
             }
