@@ -943,9 +943,7 @@ public sealed class MainForm : Form
         {
             return;
         }
-        bool compact;
-        var clientSize = ClientSize;
-        compact = LayoutMetrics.IsCompact(clientSize.Width, DeviceDpi);
+        var compact = LayoutMetrics.IsCompact(ClientSize.Width, DeviceDpi);
         // Compact mode narrows the sidebar to glyphs only, at 78 px before DPI scaling. Normal
         // width is 238.
         _sidebar.Width = LayoutMetrics.Scale(compact ? 78 : 238, DeviceDpi);
@@ -1161,13 +1159,13 @@ public sealed class MainForm : Form
                     _serverBox!.Text.Trim(), _databaseBox!.Text.Trim(), _loginBox!.Text.Trim(), EffectivePassword());
                 // The detector state file name is derived from server and database, so each target
                 // keeps its own baseline.
-                var unitPath = Path.Combine(
+                var statePath = Path.Combine(
                     Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
                     "ZenvaLix",
                     ObservationLabels.DetectorStateFileName(_serverBox.Text, _databaseBox.Text));
                 // The real detector is scoped to the parsed caja, which is 0 when the caja box is
                 // blank or invalid.
-                detector = new ObservationDetector(unitPath, ParsedIdCaja(), 0, 2d);
+                detector = new ObservationDetector(statePath, ParsedIdCaja(), 0, 2d);
             }
             catch (Exception ex)
             {
