@@ -19,7 +19,7 @@ public sealed record PulseSearchResult(DrawerProfile? Found, IReadOnlyList<strin
 /// Orden de búsqueda del pulso. Recorre los perfiles de la impresora y se
 /// detiene en el primero que abre: el solenoide no admite estado, y enviar
 /// varios seguidos quemaría la bobina. Un 74xx, p. ej., acepta PIN 2, PIN 5,
-/// 100 ms y 200 ms (docs/KNOWLEDGE_2026-07-05_drawer_continuity.md §2.2).
+/// 100 ms y 200 ms.
 /// </summary>
 public static class PulseProfileSearch
 {

@@ -16,13 +16,12 @@ using System.Windows.Forms;
 namespace ZenvaLix.Desktop
 {
     /// <summary>
-    /// Cajón de continuidad, en simulación
-    /// (docs/KNOWLEDGE_2026-07-05_drawer_continuity.md §3).
+    /// Cajón de continuidad, en simulación.
     ///
     /// Pide 'abrir cajón' el evento ELEGIBLE MÁS RECIENTE — una reapertura manual
     /// inmediata sigue siendo operación de mesa. Nunca Infocaja. No envía nada:
     /// si alguna vez llegara un pulso real tendría que ser intentado y no
-    /// verificable (POLICY §8). La implantación del envío real queda aparte,
+    /// verificable. La implantación del envío real queda aparte,
     /// detrás de un interruptor y con la impresora y la operación disponibles.
     /// </summary>
     public sealed record PulseSimulationResult(bool Requested, bool Sent, string Detail);
@@ -37,7 +36,7 @@ namespace ZenvaLix.Desktop
         /// El evento del que partiría el pulso. Siempre el último: una
         /// reapertura manual inmediata sigue siendo operación de mesa, y cada
         /// apertura posterior cancelaría la anterior. Sólo cuenta si es
-        /// elegible (caja física, POLICY §13.2).
+        /// elegible (caja física).
         /// </summary>
         public static PulseSimulationResult Simulate(ObservationEvent? observation)
         {
